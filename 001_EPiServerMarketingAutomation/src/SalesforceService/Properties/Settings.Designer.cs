@@ -1,0 +1,36 @@
+namespace EPiServer.MarketingAutomation.SalesforceService.Properties {
+    
+    
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "15.1.0.0")]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase {
+        
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        
+        public static Settings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://login.salesforce.com/services/Soap/u/39.0")]
+        public string EPiServer_MarketingAutomation_SalesforceService_Salesforce_SforceService {
+            get {
+                return ((string)(this["EPiServer_MarketingAutomation_SalesforceService_Salesforce_SforceService"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://test.salesforce.com/services/Soap/u/39.0")]
+        public string EPiServer_MarketingAutomation_SalesforceService_Salesforce_SforceService_Sandbox {
+            get {
+                return ((string)(this["EPiServer_MarketingAutomation_SalesforceService_Salesforce_SforceService_Sandbox"]));
+            }
+        }
+    }
+}
