@@ -9,7 +9,6 @@
  */
 using System;
 using EPiServer.Framework.Localization;
-using EPiServer.Logging.Compatibility;
 using Microsoft.AspNetCore.Mvc;
 using Episerver.Marketing.Connector.Framework;
 using Episerver.Marketing.Connector.Framework.Data;

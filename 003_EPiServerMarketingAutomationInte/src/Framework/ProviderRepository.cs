@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using EPiServer.Data;
 using EPiServer.Data.Dynamic;
+using EPiServer.MarketingAutomationIntegration.Salesforce.Contracts;
 using EPiServer.MarketingAutomationIntegration.Salesforce.Contracts.DataClasses;
 using EPiServer.MarketingAutomationIntegration.Core;
 using EPiServer.ServiceLocation;

@@ -1,7 +1,6 @@
 namespace EPiServer.MarketingAutomationIntegration.Salesforce.Services
 {
 	using System.Diagnostics.CodeAnalysis;
-	using EPiServer.MarketingAutomationIntegration.Core.Enums;
 	using EPiServer.MarketingAutomationIntegration.Domain;
 	using EPiServer.MarketingAutomationIntegration.Services;
 	using EPiServer.ServiceLocation;

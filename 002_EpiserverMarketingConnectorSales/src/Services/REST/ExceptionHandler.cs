@@ -10,9 +10,11 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using Episerver.Marketing.Common.Exceptions;
+using EPiServer.ServiceLocation;
 
 namespace Episerver.Marketing.Connector.Salesforce.Services.REST
 {
+    [ServiceConfiguration(typeof(IExceptionHandler))]
     public class ExceptionHandler : IExceptionHandler
     {
         private static readonly object _lock = new object();

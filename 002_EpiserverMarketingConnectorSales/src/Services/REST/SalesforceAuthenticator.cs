@@ -17,9 +17,11 @@ using Episerver.Marketing.Connector.Framework;
 using Episerver.Marketing.Connector.Framework.Data;
 using Episerver.Marketing.Connector.Framework.Serializers;
 using Episerver.Marketing.Connector.Salesforce.Services.REST.Models;
+using EPiServer.ServiceLocation;
 
 namespace Episerver.Marketing.Connector.Salesforce.Services.REST
 {
+    [ServiceConfiguration(typeof(ISalesforceAuthenticator))]
     public class SalesforceAuthenticator : ISalesforceAuthenticator
     {
         /// <summary>

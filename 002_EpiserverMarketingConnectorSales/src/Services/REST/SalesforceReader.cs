@@ -6,9 +6,11 @@
  */
 using System.Collections.Generic;
 using Episerver.Marketing.Common.Helpers;
+using EPiServer.ServiceLocation;
 
 namespace Episerver.Marketing.Connector.Salesforce.Services.REST
 {
+    [ServiceConfiguration(typeof(ISalesforceReader))]
     public class SalesforceReader : ISalesforceReader
     {
         /// <summary>

@@ -9,9 +9,11 @@ using Episerver.Marketing.Common.Exceptions;
 using Episerver.Marketing.Common.Helpers;
 using Episerver.Marketing.Connector.Framework.Serializers;
 using Episerver.Marketing.Connector.Salesforce.Services.REST.Models;
+using EPiServer.ServiceLocation;
 
 namespace Episerver.Marketing.Connector.Salesforce.Services.REST
 {
+    [ServiceConfiguration(typeof(ISalesforceVersions))]
     public class SalesforceVersions : ISalesforceVersions
     {
         /// <summary>

@@ -9,9 +9,11 @@ using System.Collections.Generic;
 using Episerver.Marketing.Common.Helpers;
 using Episerver.Marketing.Connector.Framework.Serializers;
 using EPiServer.Logging;
+using EPiServer.ServiceLocation;
 
 namespace Episerver.Marketing.Connector.Salesforce.Services.REST
 {
+    [ServiceConfiguration(typeof(ISalesforceWriter))]
     public class SalesforceWriter : ISalesforceWriter
     {
         /// <summary>
