@@ -205,7 +205,7 @@ namespace CrmStandIn
             }
             catch (OrgException ex)
             {
-                Send(context, 500, "text/xml; charset=utf-8", Envelope("<soapenv:Fault><faultcode>sf:" + ex.Code + "</faultcode><faultstring>" + Escape(ex.Code + ": " + ex.Message) + "</faultstring></soapenv:Fault>"));
+                Send(context, 500, "text/xml; charset=utf-8", Envelope("<soapenv:Fault><faultcode xmlns=\"\">sf:" + ex.Code + "</faultcode><faultstring xmlns=\"\">" + Escape(ex.Code + ": " + ex.Message) + "</faultstring></soapenv:Fault>"));
                 return;
             }
             Send(context, 200, "text/xml; charset=utf-8", Envelope("<" + call.LocalName + "Response>" + result + "</" + call.LocalName + "Response>"));

@@ -64,13 +64,16 @@ namespace EPiServer.ServiceLocation
     /// <summary>The host's container on Microsoft.Extensions.DependencyInjection, also set as ServiceLocator.Current.</summary>
     public static class ServiceContainer
     {
+        public static IServiceCollection Register(IServiceCollection services, params Assembly[] assemblies)
+        {
+            foreach (var descriptor in ServiceConfigurationScanner.Scan(assemblies.Concat(new[] { typeof(ServiceContainer).Assembly }).ToArray()))
+                services.Add(descriptor);
+            return services.AddSingleton(Framework.Localization.LocalizationService.Current);
+        }
+
         public static IServiceProvider Build(params Assembly[] assemblies)
         {
-            var services = new ServiceCollection();
-            foreach (var descriptor in ServiceConfigurationScanner.Scan(assemblies.Concat(new[] { typeof(ServiceContainer).Assembly }).ToArray()))
-                ((IServiceCollection)services).Add(descriptor);
-            services.AddSingleton(Framework.Localization.LocalizationService.Current);
-            var provider = services.BuildServiceProvider();
+            var provider = Register(new ServiceCollection(), assemblies).BuildServiceProvider();
             ServiceLocator.SetLocator(provider);
             return provider;
         }
