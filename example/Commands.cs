@@ -67,7 +67,6 @@ revoke | schema-status DBFILE | schema-update DBFILE | cookies | help";
             }
             catch (Exception ex)
             {
-                if (Environment.GetEnvironmentVariable("EXAMPLE_TRACE") != null) Console.Error.WriteLine(ex);
                 return "error: " + ex.Message + (ex.InnerException != null ? " (" + ex.InnerException.Message + ")" : "");
             }
             finally

@@ -13,6 +13,7 @@ using EPiServer.ServiceLocation;
 using Episerver.Marketing.Connector.Salesforce;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Example
@@ -24,8 +25,10 @@ namespace Example
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
             var root = Path.Combine(bin, "web");
-            Copy(bin, Path.Combine(root, "bin"), "*.dll", "*.exe", "lang/*.xml");
-            Copy(bin, root, "modules/*/Views/Admin/*.as?x");
+            Copy(bin, Path.Combine(root, "bin"), "*.dll");
+            Copy(bin, Path.Combine(root, "bin"), "*.exe");
+            Copy(Path.Combine(bin, "lang"), Path.Combine(root, "bin", "lang"), "*.xml");
+            Copy(Path.Combine(bin, "modules"), Path.Combine(root, "modules"), "*", SearchOption.AllDirectories);
             var host = (WebFormsHost)ApplicationHost.CreateApplicationHost(typeof(WebFormsHost), "/", root);
             host.Start(crmAddress, "http://127.0.0.1:" + port + "/");
             var listener = new HttpListener();
@@ -58,20 +61,14 @@ namespace Example
             context.Response.Close();
         }
 
-        private static void Copy(string from, string to, params string[] patterns)
+        private static void Copy(string from, string to, string pattern, SearchOption search = SearchOption.TopDirectoryOnly)
         {
-            foreach (var pattern in patterns)
+            if (!Directory.Exists(from)) return;
+            foreach (var source in Directory.GetFiles(from, pattern, search))
             {
-                var folder = Path.GetDirectoryName(pattern);
-                var sources = folder.Contains("*")
-                    ? Directory.GetDirectories(Path.Combine(from, folder.Split('/')[0])).SelectMany(d => Directory.GetFiles(Path.Combine(d, string.Join("/", folder.Split('/').Skip(2))), Path.GetFileName(pattern)))
-                    : Directory.Exists(Path.Combine(from, folder)) ? Directory.GetFiles(Path.Combine(from, folder), Path.GetFileName(pattern)) : new string[0];
-                foreach (var source in sources)
-                {
-                    var target = Path.Combine(to, source.Substring(from.Length).TrimStart('/'));
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    File.Copy(source, target, true);
-                }
+                var target = Path.Combine(to, source.Substring(from.Length).TrimStart('/'));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(source, target, true);
             }
         }
 
@@ -85,7 +82,12 @@ namespace Example
                 .ConfigureServices(services =>
                 {
                     ServiceContainer.Register(services, typeof(SalesforceConnector).Assembly);
-                    services.AddMvc().AddApplicationPart(typeof(SalesforceConnector).Assembly);
+                    var mvc = services.AddMvc().AddApplicationPart(typeof(SalesforceConnector).Assembly);
+                    mvc.ConfigureApplicationPartManager(parts =>
+                    {
+                        foreach (var views in RelatedAssemblyAttribute.GetRelatedAssemblies(typeof(SalesforceConnector).Assembly, true))
+                            parts.ApplicationParts.Add(new CompiledRazorAssemblyPart(views));
+                    });
                 })
                 .Configure(app => app.UseMvc(routes => routes.MapRoute("default", "{controller}/{action}")))
                 .Build();
@@ -133,6 +135,7 @@ namespace Example
         {
             private readonly string _method, _contentType, _cookie, _server;
             private readonly int _port;
+            private readonly string _page;
             private readonly byte[] _body;
             public readonly MemoryStream Output = new MemoryStream();
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
@@ -145,6 +148,7 @@ namespace Example
             {
                 _server = server;
                 _port = port;
+                _page = page;
                 _method = method;
                 _contentType = contentType;
                 _body = body;
@@ -154,6 +158,14 @@ namespace Example
             public override string GetHttpVerbName() => _method;
 
             public override string GetServerName() => _server;
+
+            public override string GetUriPath() => "/" + GetPage();
+
+            public override string GetFilePath() => GetUriPath();
+
+            public override string GetPathInfo() => string.Empty;
+
+            private string GetPage() => _page;
 
             public override int GetLocalPort() => _port == 0 ? base.GetLocalPort() : _port;
 

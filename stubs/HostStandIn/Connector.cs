@@ -206,6 +206,7 @@ namespace Episerver.Marketing.Connector.Framework.UI
             var stored = new MarketingConnectorManager().GetConnectorCredentials(_connector.Id.ToString(), _connector.InstanceId.ToString());
             if (stored != null) _connector.Name = stored.ConnectorName;
             var control = (TControl)LoadControl(TemplateSourceDirectory + "/" + typeof(TControl).Name + ".ascx");
+            control.ID = "connector";
             control.Connector = _connector;
             Form.Controls.Add(control);
         }
