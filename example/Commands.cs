@@ -29,7 +29,7 @@ post-form ""FOLDER"" FIELD=VALUE... | save OBJECTTYPEID FIELD=VALUE... | cookie 
 contact-lists | database-lists | columns LISTID | profile [OBJECTTYPEID]
 soap-names | soap-definitions OBJECT... | soap-get OBJECT FIELD=VALUE | soap-logout
 connector-save name=.. key=.. secret=.. (user=.. password=.. token=.. sandbox=true|false | instanceurl=..)
-connector-form [INSTANCEID] | rest-auth | rest-version | rest-objects | rest-describe OBJECT | rest-read OBJECT ID
+connector-form [INSTANCEID] | rest-auth [INSTANCEID] | rest-version | rest-objects | rest-describe OBJECT | rest-read OBJECT ID
 rest-create OBJECT FIELD=VALUE... | rest-update OBJECT ID FIELD=VALUE... | rest-create-async OBJECT FIELD=VALUE...
 revoke | schema-status DBFILE | schema-update DBFILE | cookies | help";
 
@@ -84,12 +84,18 @@ revoke | schema-status DBFILE | schema-update DBFILE | cookies | help";
                     var services = _providerContainer.GetInstance<IProviderServices>();
                     return "Name=" + Provider.Name + " IsReady=" + Provider.IsReady() + " services=" + string.Join(",", new object[] { services.AuthenticationService, services.ListService, services.ProfileService, services.ProgramService, services.ScoringService }.Select(s => s.GetType().Name));
                 case "settings":
-                    Provider.SaveSettings(new SalesforceSettings { UserName = a[0], Password = a[1], Token = a[2], IsSandbox = bool.Parse(a[3]), UpdateEntity = bool.Parse(a[4]) });
+                    var settings = Provider.Settings as SalesforceSettings ?? new SalesforceSettings();
+                    settings.UserName = a[0];
+                    settings.Password = a[1];
+                    settings.Token = a[2];
+                    settings.IsSandbox = bool.Parse(a[3]);
+                    settings.UpdateEntity = bool.Parse(a[4]);
+                    Provider.SaveSettings(settings);
                     return "saved; IsReady=" + Provider.IsReady();
                 case "dashboard":
                     return Provider.GetDashboardUrl();
                 case "post-form":
-                    var form = XForm.Create(a[0], "Salesforce/" + a[0].Split(']').Last().Trim());
+                    var form = XForm.Create(a[0], a[0].StartsWith("[Salesforce]") ? "Salesforce/" + a[0].Split(']').Last().Trim() : string.Empty);
                     var doc = new XmlDocument();
                     var instance = doc.AppendChild(doc.CreateElement("instance"));
                     foreach (var field in Fields(a.Skip(1))) instance.AppendChild(doc.CreateElement(field.Key)).InnerText = field.Value;
@@ -128,7 +134,7 @@ revoke | schema-status DBFILE | schema-update DBFILE | cookies | help";
                     var model = (SalesforceModel)((ViewResult)controller.GetConnectorForm(Episerver.Marketing.Connector.Salesforce.Constants.SalesforceConnectorId, a.Length > 0 ? Guid.Parse(a[0]) : _instanceId)).Model;
                     return "instance=" + model.ConnectorInstanceId + " name=" + model.ConnectorName + " user=" + model.Username + " key=" + model.ConsumerKey + " sandbox=" + model.IsSandbox + " external=" + model.UseExternalClientApp + " instanceurl=" + model.InstanceUrl;
                 case "rest-auth":
-                    var auth = Connector<ISalesforceAuthenticator>().Authenticate(_instanceId);
+                    var auth = Connector<ISalesforceAuthenticator>().Authenticate(a.Length > 0 ? Guid.Parse(a[0]) : _instanceId);
                     _accessToken = auth.Access_Token;
                     _instanceUrl = auth.Instance_Url;
                     return "instance_url=" + auth.Instance_Url + " token=" + auth.Access_Token.Substring(0, 8) + "...";
