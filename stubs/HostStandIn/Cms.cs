@@ -273,7 +273,6 @@ namespace EPiServer.PlugIn
 {
     public enum PlugInArea
     {
-        None,
         AdminConfigMenu
     }
 

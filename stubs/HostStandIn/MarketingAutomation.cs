@@ -34,8 +34,6 @@ namespace EPiServer.MarketingAutomationIntegration.Core
 
         void ProcessXFormData(object sender, XFormDataEventArgs e);
 
-        string GetWebTrackingCode();
-
         object SaveObject(Dictionary<string, string> profileAttributes, string objectType, int listId = 0, string formName = "");
 
         void UpsertTrackingCookie(string cookieValue, string objectType = "");

@@ -57,8 +57,6 @@ namespace EPiServer.Data.SchemaUpdates
 
     public class SchemaStatus
     {
-        public ConnectionStringOptions ConnectionStringOption { get; set; }
-
         public Version DatabaseVersion { get; set; }
 
         public Version ApplicationRequiredVersion { get; set; }
@@ -117,7 +115,6 @@ namespace Episerver.Marketing.Connector.Framework.SchemaUpdater
                 new Dictionary<string, object> { { "@id", _marketingConnector.Id.ToString() } }) as string;
             return new SchemaStatus
             {
-                ConnectionStringOption = options,
                 DatabaseVersion = stored == null ? null : new Version(stored),
                 ApplicationRequiredVersion = new Version(Version)
             };

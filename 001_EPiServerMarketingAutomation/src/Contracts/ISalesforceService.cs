@@ -8,7 +8,7 @@ namespace EPiServer.MarketingAutomation.Contracts.Salesforce
     /// </summary>
     public interface ISalesforceService
     {
-        string UserName { get; set; }
+        string UserName { get; }
 
         void Login(string username, string password, string token, bool isSandbox = false);
 

@@ -138,7 +138,6 @@ namespace EPiServer.MarketingAutomation.SalesforceService.Salesforce {
         
         [System.Xml.Serialization.XmlElementAttribute("records", IsNullable=true)]
         public sObject[] records { get; set; }
-
     }
     
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:sobject.partner.soap.sforce.com")]
