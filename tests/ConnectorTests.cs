@@ -79,6 +79,12 @@ namespace Tests
             Assert.Equal(saved.ConnectorName, filled.ConnectorName);
             Assert.Equal("admin@example.com", filled.Username);
             Assert.False(filled.UseExternalClientApp);
+            using (var client = new System.Net.Http.HttpClient())
+            {
+                var page = client.GetStringAsync(_host.MvcSite + "SalesforceConnector/GetConnectorForm?connectorId=" + Constants.SalesforceConnectorId + "&instanceId=" + saved.ConnectorInstanceId).Result;
+                Assert.Contains("name=\"ConnectorName\" value=\"" + saved.ConnectorName + "\"", page);
+                Assert.Contains("<form method=\"post\" action=\"CreateOrUpdate\">", page);
+            }
         }
 
         [Fact]

@@ -19,20 +19,30 @@ namespace Tests
     {
         public readonly CrmServer Crm;
         public readonly IServiceProvider Services;
+        public readonly string MvcSite;
         private readonly WebFormsHost _web;
         private readonly string _site;
 
         public Host()
         {
             Crm = new CrmServer(new Org()).Start();
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = FreePort();
             _site = "http://127.0.0.1:" + port + "/";
             _web = Screens.StartWebForms(Crm.BaseAddress, port);
             Example.Host.PointAt(Crm.BaseAddress);
             Services = Example.Host.StartConnector();
+            port = FreePort();
+            Screens.StartMvc(port);
+            MvcSite = "http://127.0.0.1:" + port + "/";
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public Org Org => Crm.Org;
