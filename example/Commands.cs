@@ -51,6 +51,8 @@ revoke | schema-status DBFILE | schema-update DBFILE | cookies | help";
 
         private IProvider Provider => WorkingContext.Current.ActiveProvider;
 
+        private IProviderServices Services => _providerContainer.GetInstance<IProviderServices>();
+
         private T Connector<T>() => _connectorServices.GetRequiredService<T>();
 
         /// <summary>Runs one command as one web request that carries the cookies earlier answers set.</summary>
@@ -81,7 +83,7 @@ revoke | schema-status DBFILE | schema-update DBFILE | cookies | help";
             switch (command)
             {
                 case "provider":
-                    var services = _providerContainer.GetInstance<IProviderServices>();
+                    var services = Services;
                     return "Name=" + Provider.Name + " IsReady=" + Provider.IsReady() + " services=" + string.Join(",", new object[] { services.AuthenticationService, services.ListService, services.ProfileService, services.ProgramService, services.ScoringService }.Select(s => s.GetType().Name));
                 case "settings":
                     var settings = Provider.Settings as SalesforceSettings ?? new SalesforceSettings();
@@ -109,13 +111,13 @@ revoke | schema-status DBFILE | schema-update DBFILE | cookies | help";
                 case "cookies":
                     return Show(_cookies);
                 case "contact-lists":
-                    return Lists(_providerContainer.GetInstance<IProviderServices>().ListService.GetContactLists());
+                    return Lists(Services.ListService.GetContactLists());
                 case "database-lists":
-                    return Lists(_providerContainer.GetInstance<IProviderServices>().ListService.GetDatabaseLists());
+                    return Lists(Services.ListService.GetDatabaseLists());
                 case "columns":
-                    return string.Join(", ", _providerContainer.GetInstance<IProviderServices>().ListService.GetListColumns(int.Parse(a[0])));
+                    return string.Join(", ", Services.ListService.GetListColumns(int.Parse(a[0])));
                 case "profile":
-                    var profileService = _providerContainer.GetInstance<IProviderServices>().ProfileService;
+                    var profileService = Services.ProfileService;
                     var profile = a.Length == 0 ? profileService.GetCurrentProfile() : profileService.GetCurrentProfile(int.Parse(a[0]));
                     return profile == null ? "no profile" : "Email=" + profile.Email + "; " + Show(profile.Columns.ToDictionary(c => c.Key, c => (string)c.Value));
                 case "soap-names":

@@ -159,13 +159,11 @@ namespace Example
 
             public override string GetServerName() => _server;
 
-            public override string GetUriPath() => "/" + GetPage();
+            public override string GetUriPath() => "/" + _page;
 
             public override string GetFilePath() => GetUriPath();
 
             public override string GetPathInfo() => string.Empty;
-
-            private string GetPage() => _page;
 
             public override int GetLocalPort() => _port == 0 ? base.GetLocalPort() : _port;
 

@@ -227,12 +227,12 @@ namespace CrmStandIn
             if (!match.Success) throw new OrgException("MALFORMED_QUERY", "unexpected token in: " + soql);
             var def = Org.Object(match.Groups[2].Value);
             if (def == null) throw new OrgException("INVALID_TYPE", "sObject type '" + match.Groups[2].Value + "' is not supported.");
-            var fields = match.Groups[1].Value.Split(',').Select(f => f.Trim()).Select(f => def.Field(f) ?? throw new OrgException("INVALID_FIELD", "No such column '" + f + "' on entity '" + def.Name + "'.")).ToList();
+            var fields = match.Groups[1].Value.Split(',').Select(f => f.Trim()).Select(def.RequireField).ToList();
             IEnumerable<Dictionary<string, string>> records;
             lock (Org.Records) records = Org.RecordsOf(def.Name).ToList();
             if (match.Groups[3].Success)
             {
-                var where = def.Field(match.Groups[3].Value) ?? throw new OrgException("INVALID_FIELD", "No such column '" + match.Groups[3].Value + "' on entity '" + def.Name + "'.");
+                var where = def.RequireField(match.Groups[3].Value);
                 var value = Regex.Replace(match.Groups[4].Value, @"\\(.)", "$1");
                 records = records.Where(r => r.ContainsKey(where.Name) && string.Equals(r[where.Name], value, StringComparison.OrdinalIgnoreCase));
             }
@@ -345,7 +345,7 @@ namespace CrmStandIn
             }
             if (!Versions.Contains(parts[2].TrimStart('v')) || parts.Length < 4 || parts[3] != "sobjects")
             {
-                Json(context, 404, new[] { new { message = "The requested resource does not exist", errorCode = "NOT_FOUND" } });
+                NotFound(context);
                 return;
             }
             var method = context.Method;
@@ -362,7 +362,7 @@ namespace CrmStandIn
             var def = Org.Object(parts[4]);
             if (def == null)
             {
-                Json(context, 404, new[] { new { message = "The requested resource does not exist", errorCode = "NOT_FOUND" } });
+                NotFound(context);
                 return;
             }
             try
@@ -383,7 +383,7 @@ namespace CrmStandIn
                 else if (parts.Length == 6 && method == "GET")
                 {
                     var record = Org.Find(def.Name, parts[5]);
-                    if (record == null) Json(context, 404, new[] { new { message = "The requested resource does not exist", errorCode = "NOT_FOUND" } });
+                    if (record == null) NotFound(context);
                     else
                     {
                         var output = new Dictionary<string, object> { { "attributes", new { type = def.Name, url = path } } };
@@ -402,6 +402,11 @@ namespace CrmStandIn
             {
                 Json(context, ex.Code == "ENTITY_IS_DELETED" ? 404 : 400, new[] { new { message = ex.Message, errorCode = ex.Code } });
             }
+        }
+
+        private static void NotFound(Exchange context)
+        {
+            Json(context, 404, new[] { new { message = "The requested resource does not exist", errorCode = "NOT_FOUND" } });
         }
 
         private static void Json(Exchange context, int status, object value)

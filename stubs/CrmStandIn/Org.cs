@@ -30,6 +30,11 @@ namespace CrmStandIn
         {
             return Fields.FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
         }
+
+        public FieldDef RequireField(string name)
+        {
+            return Field(name) ?? throw new OrgException("INVALID_FIELD", "No such column '" + name + "' on entity '" + Name + "'.");
+        }
     }
 
     public class Org
@@ -151,8 +156,7 @@ namespace CrmStandIn
             if (def == null) throw new OrgException("INVALID_TYPE", "sObject type '" + objectName + "' is not supported.");
             foreach (var name in fields.Keys)
             {
-                var field = def.Field(name);
-                if (field == null) throw new OrgException("INVALID_FIELD", "No such column '" + name + "' on entity '" + def.Name + "'.");
+                var field = def.RequireField(name);
                 if (!field.Createable) throw new OrgException("INVALID_FIELD_FOR_INSERT_UPDATE", "Unable to create/update fields: " + field.Name + ".");
             }
             return def;
