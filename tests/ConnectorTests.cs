@@ -143,6 +143,8 @@ namespace Tests
                 var sandbox = Model();
                 sandbox.IsSandbox = true;
                 Assert.IsType<OkResult>(Controller().CreateOrUpdate(sandbox));
+                var saved = _host.Run("connector-save name=" + Guid.NewGuid().ToString("N") + " key=client-key secret=client-secret user=admin@example.com password=secret token=TOKEN1 sandbox=true");
+                Assert.Contains("<option selected=\"selected\" value=\"true\">Sandbox</option>", _host.Get(SettingsPage + "?instanceId=" + saved.Split(' ').Last()));
             }
             finally
             {
@@ -158,6 +160,7 @@ namespace Tests
                 "connector$uxUserKey=TOKEN1", "connector$uxConsumerKey=client-key", "connector$uxConsumerSecret=client-secret", "connector$uxSave=Save");
             Assert.Contains("The connector was saved.", page);
             Assert.Contains("Salesforce connector: " + name, page);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(page, "Update the existing entity"));
         }
 
         [Fact]

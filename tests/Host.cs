@@ -50,12 +50,18 @@ namespace Tests
         /// <summary>One typed command of the example, as one web request of the host.</summary>
         public string Run(string line) => _web.Execute(line);
 
+        /// <summary>Opens a screen.</summary>
+        public string Get(string page)
+        {
+            using (var client = new HttpClient()) return client.GetStringAsync(_site + page).Result;
+        }
+
         /// <summary>Opens a screen, fills the given fields over what it shows, and posts it back.</summary>
         public string Post(string page, params string[] fields)
         {
             using (var client = new HttpClient())
             {
-                var html = client.GetStringAsync(_site + page).Result;
+                var html = Get(page);
                 var form = Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\"").Cast<Match>()
                     .Concat(Regex.Matches(html, "<select name=\"([^\"]+)\"[^>]*>\\s*<option (?:selected=\"selected\" )?value=\"([^\"]*)\"").Cast<Match>())
                     .ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));

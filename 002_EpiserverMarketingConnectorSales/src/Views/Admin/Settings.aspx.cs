@@ -44,7 +44,7 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
 
         /// <summary>
         /// Runs after postback events such as SaveClick, so the form shows the result of a save.
-        /// Any exception from SetData is swallowed here, including a missing credential key.
+        /// Any exception from SetData, such as a missing credential key, is shown as the error.
         /// </summary>
         protected override void OnPreRender(EventArgs e)
         {
@@ -53,8 +53,11 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
             {
                 SetData(Connector as SalesforceConnector);
             }
-            catch
+            catch (Exception ex)
             {
+                pErrorMessage.InnerText = ex.Message;
+                pErrorMessage.Visible = true;
+                pErrorMessage.Style["display"] = "block";
             }
         }
 
@@ -117,6 +120,12 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
                         // success message is set.
                         base.SaveClick();
                     }
+                    else
+                    {
+                        pErrorMessage.InnerText = LocalizationService.Current.GetString("/episerver/salesforce/admin/errorauthentication");
+                        pErrorMessage.Visible = true;
+                        pErrorMessage.Style["display"] = "block";
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -169,8 +178,11 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
 
             // Items must be added before SelectedValue is assigned below, since setting a value
             // that is not in the list throws. "false" means create a new entity and "true" means
-            // update an existing one.
-            uxUpdateEntity.Items.AddRange(new[] { itm1New, itm2Update });
+            // update an existing one. On postback, view state has already restored them.
+            if (uxUpdateEntity.Items.Count == 0)
+            {
+                uxUpdateEntity.Items.AddRange(new[] { itm1New, itm2Update });
+            }
 
             if (currentCrendentials != null)
             {
@@ -194,15 +206,15 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
                     {
                         uxUserKey.Text = currentCrendentials.CredentialFields["Token"].ToString();
                     }
-                    if (String.IsNullOrEmpty(uxConsumerKey.Text) || uxConsumerKey.Text == currentCrendentials.CredentialFields["ConsumerKey"].ToString())
+                    if (currentCrendentials.CredentialFields.ContainsKey("ConsumerKey") && (String.IsNullOrEmpty(uxConsumerKey.Text) || uxConsumerKey.Text == currentCrendentials.CredentialFields["ConsumerKey"].ToString()))
                     {
                         uxConsumerKey.Text = currentCrendentials.CredentialFields["ConsumerKey"].ToString();
                     }
-                    if (String.IsNullOrEmpty(uxConsumerSecret.Text) || uxConsumerSecret.Text == currentCrendentials.CredentialFields["ConsumerSecret"].ToString())
+                    if (currentCrendentials.CredentialFields.ContainsKey("ConsumerSecret") && (String.IsNullOrEmpty(uxConsumerSecret.Text) || uxConsumerSecret.Text == currentCrendentials.CredentialFields["ConsumerSecret"].ToString()))
                     {
                         uxConsumerSecret.Text = currentCrendentials.CredentialFields["ConsumerSecret"].ToString();
                     }
-                    if (uxAsyncMode.Checked == Convert.ToBoolean(currentCrendentials.CredentialFields["EnableAsyncMode"]))
+                    if (currentCrendentials.CredentialFields.ContainsKey("EnableAsyncMode") && uxAsyncMode.Checked == Convert.ToBoolean(currentCrendentials.CredentialFields["EnableAsyncMode"]))
                     {
                         uxAsyncMode.Checked = Convert.ToBoolean(currentCrendentials.CredentialFields["EnableAsyncMode"]);
                     }
@@ -229,15 +241,16 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
                     uxEmail.Text = currentCrendentials.CredentialFields["Username"].ToString();
                     uxPassword.Text = currentCrendentials.CredentialFields["Password"].ToString();
                     uxUserKey.Text = currentCrendentials.CredentialFields["Token"].ToString();
-                    // These three keys are read with ContainsKey, so stored credentials without
-                    // them give an empty box or an unchecked box. The other keys are indexed
-                    // directly and throw KeyNotFoundException when absent.
+                    // These three keys are read with ContainsKey, here and on postback, so stored
+                    // credentials without them give an empty box or an unchecked box. The other
+                    // keys are indexed directly and throw KeyNotFoundException when absent.
                     uxConsumerKey.Text = currentCrendentials.CredentialFields.ContainsKey("ConsumerKey") ? currentCrendentials.CredentialFields["ConsumerKey"].ToString() : string.Empty;
                     uxConsumerSecret.Text = currentCrendentials.CredentialFields.ContainsKey("ConsumerSecret") ? currentCrendentials.CredentialFields["ConsumerSecret"].ToString() : string.Empty;
                     uxAsyncMode.Checked = currentCrendentials.CredentialFields.ContainsKey("EnableAsyncMode") ? Convert.ToBoolean(currentCrendentials.CredentialFields["EnableAsyncMode"]) : false;
-                    // The stored value must match a dropdown item value or the assignment throws.
-                    uxAccountType.SelectedValue = currentCrendentials.CredentialFields["IsSandbox"].ToString();
-                    uxUpdateEntity.SelectedValue = currentCrendentials.CredentialFields["UpdateEntity"].ToString();
+                    // The stored value must match a dropdown item value, so a flag stored as a bool
+                    // (True) is lowered to the item's "true".
+                    uxAccountType.SelectedValue = currentCrendentials.CredentialFields["IsSandbox"].ToString().ToLower();
+                    uxUpdateEntity.SelectedValue = currentCrendentials.CredentialFields["UpdateEntity"].ToString().ToLower();
                     controlDescription.InnerText = LocalizationService.Current.GetString("/EPiServer/salesforce/admin/controldescription") + " " + connector.Name;
                 }
             }
