@@ -65,10 +65,11 @@ namespace EPiServer.MarketingAutomationIntegration.Connectors.Salesforce
                 catch (Exception ex)
                 {
                     Log.ErrorFormat("Could not connect to Salesforce: " +ex.Message);
+                    throw;
                 }
 
-                // If login threw, the error is only logged and loginResult stays null, so this
-                // line then throws a NullReferenceException rather than the original error.
+                // If login threw, the error is logged and passed on to the caller, so this line
+                // runs only with a result.
                 if (loginResult.passwordExpired) { throw new ApplicationException("Password has expired");  }
             }
 
@@ -107,8 +108,8 @@ namespace EPiServer.MarketingAutomationIntegration.Connectors.Salesforce
         }
 
         /// <summary>
-        /// Keys and values are both the field name. Add throws if two requested objects share a
-        /// field name, e.g. "Id".
+        /// Keys and values are both the field name. A field name that two requested objects
+        /// share, e.g. "Id", is kept once.
         /// </summary>
         public Dictionary<string, string> GetObjectDefinitions(string[] objectNames)
         {
@@ -120,7 +121,7 @@ namespace EPiServer.MarketingAutomationIntegration.Connectors.Salesforce
             {
                 foreach (var field in def.fields)
                 {
-                    keyvalues.Add(field.name, field.name);
+                    keyvalues[field.name] = field.name;
                 }
             }
 
@@ -150,9 +151,8 @@ namespace EPiServer.MarketingAutomationIntegration.Connectors.Salesforce
             string fields = GetSaleforceFields(objectName);
             string queryStr = string.Format(queryString, fields, objectName, where);
             
-            // queryAll also returns deleted and archived records, so a match may be a removed
-            // record.
-            QueryResult queryResults = Salesforcewebservice.queryAll(queryStr);
+            // query leaves out deleted and archived records, so a match is a live record.
+            QueryResult queryResults = Salesforcewebservice.query(queryStr);
 
             // No records gives an empty dictionary, not null.
             var count = queryResults.records != null && queryResults.records.Length > 0 ? queryResults.records.Length : 0;
@@ -171,7 +171,7 @@ namespace EPiServer.MarketingAutomationIntegration.Connectors.Salesforce
                     var currentXMLelement = result.Find(x => { return x.LocalName.ToLower().Trim() == fieldlistitem.ToLower().Trim(); });
                     if (currentXMLelement != null)
                     {
-                        currentObject = currentXMLelement.InnerXml;
+                        currentObject = currentXMLelement.InnerText;
                     }
 
                     columnNameAndValues.Add(fieldlistitem.Trim(), currentObject);
@@ -254,8 +254,7 @@ namespace EPiServer.MarketingAutomationIntegration.Connectors.Salesforce
             }
             else
             {
-                // With no object name, fields of every object type are requested, which usually
-                // hits the duplicate-name case above.
+                // With no object name, fields of every object type are requested, each name once.
                 var fields = GetObjectDefinitions(GetDefinitonNames()).Select(p => { return p.Key; }).ToArray();
 
                 return string.Join(", ", fields);
