@@ -142,10 +142,10 @@ namespace Tests
         {
             SignIn();
             var email = NewEmail();
-            PostLead(email, "Profiled");
+            PostLead(email, "Profiled&<Co>");
             var profile = _host.Run("profile");
             Assert.StartsWith("Email=" + email, profile);
-            Assert.Contains("LastName=Profiled", profile);
+            Assert.Contains("LastName=Profiled&<Co>", profile);
         }
 
         [Fact]
@@ -153,10 +153,10 @@ namespace Tests
         {
             SignIn();
             var email = NewEmail();
-            PostLead(email, "Soap");
+            PostLead(email, "Soap&<Co>");
             Assert.Equal("Account, Campaign, Contact, Lead, Case", _host.Run("soap-names"));
             Assert.Equal("Id, FirstName, LastName, Company, Email, Phone", _host.Run("soap-definitions Lead"));
-            Assert.Contains("LastName=Soap; Company=ACME; Email=" + email, _host.Run("soap-get Lead Email=" + email));
+            Assert.Contains("LastName=Soap&<Co>; Company=ACME; Email=" + email, _host.Run("soap-get Lead Email=" + email));
             Assert.Equal("logged out", _host.Run("soap-logout"));
         }
 

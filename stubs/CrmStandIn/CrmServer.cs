@@ -195,7 +195,7 @@ namespace CrmStandIn
                             result.Append("<name>" + def.Name + "</name></result>");
                         }
                         break;
-                    case "queryAll": Query(call.InnerText, result); break;
+                    case "query": Query(call.InnerText, result); break;
                     case "create":
                     case "update":
                         foreach (XmlElement record in call.ChildNodes.OfType<XmlElement>()) Save(call.LocalName == "create", record, result);

@@ -63,8 +63,8 @@ namespace EPiServer.MarketingAutomation.SalesforceService.Salesforce {
         [System.Web.Services.Protocols.SoapHeaderAttribute("SessionHeaderValue")]
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("", RequestNamespace="urn:partner.soap.sforce.com", ResponseNamespace="urn:partner.soap.sforce.com", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElementAttribute("result")]
-        public QueryResult queryAll(string queryString) {
-            object[] results = this.Invoke("queryAll", new object[] {
+        public QueryResult query(string queryString) {
+            object[] results = this.Invoke("query", new object[] {
                         queryString});
             return ((QueryResult)(results[0]));
         }

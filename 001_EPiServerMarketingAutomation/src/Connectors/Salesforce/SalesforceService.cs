@@ -166,9 +166,10 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
         /// </summary>
         public void Logout() {
             try {
-                // Logout failures are only logged. The session cached for the request stays in
-                // HttpContext.Items.
+                // Logout failures are only logged. After a logout the session cached for the
+                // request is dropped, so a later Login in the same request signs in again.
                 Salesforcewebservice.logout();
+                HttpContext.Current.Items.Remove("SF_Login_Result");
             }
             catch (System.Exception ex) {
                 Log.ErrorFormat("Could not connect to Salesforce: " + ex.Message);
@@ -197,10 +198,9 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
             {
                 foreach (var field in sfItem.fields)
                 {
-                    // Dictionary.Add throws ArgumentException on a duplicate key. When several
-                    // object names are described, a field name that appears in more than one of
-                    // them (for example Id) raises that exception.
-                    sfDictionary.Add(field.name, field.name);
+                    // When several object names are described, a field name that appears in more
+                    // than one of them (for example Id) is kept once.
+                    sfDictionary[field.name] = field.name;
                 }
             }
 
@@ -251,9 +251,9 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
             var sfFields = GetSaleforceFields(objectName);
             var query2 = string.Format(query, sfFields, objectName, condition);
 
-            // queryAll also returns deleted and archived records. Only the first record returned
-            // is read below.
-            var result = Salesforcewebservice.queryAll(query2);
+            // query leaves out deleted and archived records. Only the first record returned is
+            // read below.
+            var result = Salesforcewebservice.query(query2);
             // Handle result count
             int recordCount = result.records != null && result.records.Length > 0 ? result.records.Length : 0;
             // If nothing matches, the method returns an empty dictionary rather than null.
@@ -271,9 +271,9 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
                     // Field names are matched against element names case-insensitively.
                     var elem = xmlElements.Find(x => x.LocalName.ToLower().Trim() == fieldlistitem.ToLower().Trim());
                     if (elem != null) {
-                        // InnerXml keeps markup and entity escapes, so a stored value of "A & B"
-                        // comes back as "A &amp; B".
-                        fieldvalue = elem.InnerXml;    
+                        // InnerText undoes entity escapes, so a stored value of "A & B" comes back
+                        // as "A & B".
+                        fieldvalue = elem.InnerText;    
                     }
 
                     // A field that is missing from the returned record, for example a null field,
@@ -302,8 +302,8 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
             var sfFields = GetSaleforceFields(objectType);
             var query2 = string.Format(query, sfFields, objectType.ToString(), condition);
 
-            // This also matches deleted and archived records, and only the first one is read.
-            var result = Salesforcewebservice.queryAll(query2);
+            // Deleted and archived records are left out, and only the first match is read.
+            var result = Salesforcewebservice.query(query2);
             // Handle result count
             int recordCount = result.records != null && result.records.Length > 0 ? result.records.Length : 0;
             if (recordCount > 0) {
@@ -318,7 +318,7 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
                     // by the ", " join.
                     var elem = xmlElements.Find(x => x.LocalName.ToLower().Trim() == fieldlistitem.ToLower().Trim());
                     if (elem != null) {
-                        fieldvalue = elem.InnerXml;
+                        fieldvalue = elem.InnerText;
                     }
 
                     sfDictionary.Add(fieldlistitem.Trim(), fieldvalue);
@@ -459,8 +459,7 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
                 return string.Join(", ", returnResult);
             } else {
                 // An empty objectName describes every object type in the org. The result is the
-                // union of all their field names, and a field name shared by two objects makes the
-                // Add call throw.
+                // union of all their field names, each name once.
                 var dictResult = this.GetObjectDefinitions(this.GetDefinitonNames());
                 var returnResult = dictResult.Select(p => p.Key).ToArray();
                 return string.Join(", ", returnResult);
