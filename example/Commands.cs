@@ -107,7 +107,7 @@ revoke | schema-status DBFILE | schema-update DBFILE | cookies | help";
                     return "saved id=" + Provider.SaveObject(Fields(a.Skip(1)), a[0]);
                 case "cookie":
                     Provider.UpsertTrackingCookie(a[1], a[0]);
-                    return "cookies set: " + string.Join(", ", HttpContext.Current.Response.Cookies.AllKeys);
+                    return "cookies set: " + string.Join(", ", HttpContext.Current.Response.Cookies.AllKeys.Select(k => k + (HttpContext.Current.Response.Cookies[k].Expires == DateTime.MinValue ? " (session cookie)" : "")));
                 case "cookies":
                     return Show(_cookies);
                 case "contact-lists":

@@ -118,6 +118,7 @@ namespace Tests
         public void TrackingCookieIsSetForTheObjectTypeAndSentBack()
         {
             Assert.Equal("cookies set: _salesforcemai_trk_Contact", _host.Run("cookie 2 003000000000000042"));
+            Assert.Equal("cookies set: _salesforcemai_trk_Contact", _host.Run("cookie 2 003000000000000042"));
             Assert.Contains("_salesforcemai_trk_Contact=003000000000000042", _host.Run("cookies"));
         }
 

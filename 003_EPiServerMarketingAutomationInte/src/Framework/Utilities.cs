@@ -27,6 +27,7 @@ namespace EPiServer.MarketingAutomationIntegration.Salesforce.Framework
 				if (trackingCookie != null)
 				{
 					trackingCookie.Value = value.ToString();
+					trackingCookie.Expires = System.DateTime.Now.AddYears(1);
 					HttpContext.Current.Response.Cookies.Set(trackingCookie);
 				}
 				else

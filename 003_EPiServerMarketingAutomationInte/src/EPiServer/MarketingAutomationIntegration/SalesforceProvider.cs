@@ -181,8 +181,9 @@ namespace EPiServer.MarketingAutomationIntegration
 				}
 			}
 
-			_salesforceObjecType = this.GetSalesforceObjectType(formsubmittedData);
-			PushDataToConnector(knownProperties, _salesforceObjecType, email);
+			var salesforceObjectType = this.GetSalesforceObjectType(formsubmittedData);
+			_salesforceObjecType = salesforceObjectType;
+			PushDataToConnector(knownProperties, salesforceObjectType, email);
 		}
 
 		public virtual string GetAutomationData(XFormData formData)

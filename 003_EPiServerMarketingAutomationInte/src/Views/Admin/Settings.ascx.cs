@@ -74,7 +74,7 @@ namespace EPiServer.MarketingAutomationIntegration.Salesforce.Views.Admin
 						|| String.IsNullOrEmpty(SalesforceSettings.Token)
 						|| SalesforceSettings.UserName.ToLower() != uxEmail.Text.ToLower()
 						|| SalesforceSettings.Password != uxPassword.Text
-						|| SalesforceSettings.Token.ToLower() != uxUserKey.Text.ToLower()
+						|| SalesforceSettings.Token != uxUserKey.Text
 						|| SalesforceSettings.IsSandbox != Convert.ToBoolean(uxAccountType.SelectedValue)
 						|| SalesforceSettings.UpdateEntity != Convert.ToBoolean(uxUpdateEntity.SelectedValue)
 						)
