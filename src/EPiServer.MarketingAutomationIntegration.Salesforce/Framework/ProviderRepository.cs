@@ -3,6 +3,7 @@ using System.Linq;
 using EPiServer.Data;
 using EPiServer.Data.Dynamic;
 using EPiServer.MarketingAutomationIntegration.Salesforce.Contracts;
+using EPiServer.MarketingAutomationIntegration.Salesforce.Contracts.Constants;
 using EPiServer.MarketingAutomationIntegration.Salesforce.Contracts.DataClasses;
 using EPiServer.MarketingAutomationIntegration.Core;
 using EPiServer.ServiceLocation;
@@ -15,7 +16,7 @@ namespace EPiServer.MarketingAutomationIntegration.Salesforce.Framework
 	{
 		public string GetTrackingCookie(string objectType)
 		{
-			var trackingCookieKey = string.Format("_salesforcemai_trk_{0}", objectType);
+			var trackingCookieKey = string.Format(SalesforceConstants.CookieName, objectType);
 
 			return Utilities.GetTrackingCookie(trackingCookieKey);
 		}

@@ -7,6 +7,7 @@ using EPiServer.MarketingAutomation.Salesforce.Contracts.DataClasses;
 using EPiServer.MarketingAutomationIntegration.Core;
 using EPiServer.MarketingAutomationIntegration.Helpers;
 using EPiServer.MarketingAutomationIntegration.Salesforce.Contracts;
+using EPiServer.MarketingAutomationIntegration.Salesforce.Contracts.Constants;
 using EPiServer.MarketingAutomationIntegration.Salesforce.Contracts.DataClasses;
 using EPiServer.MarketingAutomationIntegration.Salesforce.Framework;
 using EPiServer.MarketingAutomationIntegration.Salesforce.Services;
@@ -199,7 +200,7 @@ namespace EPiServer.MarketingAutomationIntegration
 
 				if (!string.IsNullOrEmpty(objectId))
 				{
-					var trackingCookieKey = string.Format("_salesforcemai_trk_{0}", objectType);
+					var trackingCookieKey = string.Format(SalesforceConstants.CookieName, objectType);
 
 					ProviderRepository.UpsertTrackingCookie(trackingCookieKey, objectId);
 				}
@@ -278,7 +279,7 @@ namespace EPiServer.MarketingAutomationIntegration
 			if (parseSuccess)
 			{
 				var objectidasenum = (ObjectType)objectid;
-				var trackingCookieKey = string.Format("_salesforcemai_trk_{0}", objectidasenum.ToString());
+				var trackingCookieKey = string.Format(SalesforceConstants.CookieName, objectidasenum);
 
 				ProviderRepository.UpsertTrackingCookie(trackingCookieKey, cookieValue);
 			}
