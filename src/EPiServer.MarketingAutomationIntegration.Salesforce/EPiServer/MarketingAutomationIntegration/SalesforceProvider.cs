@@ -17,7 +17,6 @@ using EPiServer.XForms;
 using EPiServer.XForms.Util;
 using log4net;
 using StructureMap;
-using IProviderService = EPiServer.MarketingAutomationIntegration.Core.IProviderServices;
 using System.Web;
 
 namespace EPiServer.MarketingAutomationIntegration
@@ -104,7 +103,7 @@ namespace EPiServer.MarketingAutomationIntegration
 				sp.For<IProgramService>().Use<ProgramService>();
 				sp.For<IScoringService>().Use<ScoringService>();
 				sp.For<IAuthenticationService>().Use<AuthenticationService>();
-				sp.For<IProviderService>().Use<SalesforceProviderService>();
+				sp.For<IProviderServices>().Use<SalesforceProviderService>();
 				sp.For<IProviderRepository>().Use<ProviderRepository>();
 			});
 
