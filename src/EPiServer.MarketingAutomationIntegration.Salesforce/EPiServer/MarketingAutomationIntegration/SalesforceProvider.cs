@@ -50,12 +50,12 @@ namespace EPiServer.MarketingAutomationIntegration
 			get { return _providerRepository ?? (_providerRepository = new ProviderRepository()); }
 		}
 
-		private string _salesforceObjecType = string.Empty;
+		private string _salesforceObjectType = string.Empty;
 
 		public string SalesforceObjectType
 		{
-			get { return _salesforceObjecType; }
-			set { _salesforceObjecType = value; }
+			get { return _salesforceObjectType; }
+			set { _salesforceObjectType = value; }
 		}
 
 		public SalesforceProvider()
@@ -182,7 +182,7 @@ namespace EPiServer.MarketingAutomationIntegration
 			}
 
 			var salesforceObjectType = this.GetSalesforceObjectType(formsubmittedData);
-			_salesforceObjecType = salesforceObjectType;
+			_salesforceObjectType = salesforceObjectType;
 			PushDataToConnector(knownProperties, salesforceObjectType, email);
 		}
 
