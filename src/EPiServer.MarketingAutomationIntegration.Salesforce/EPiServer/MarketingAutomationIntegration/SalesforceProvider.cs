@@ -165,14 +165,14 @@ namespace EPiServer.MarketingAutomationIntegration
 			var emailProperty = knownProperties.FirstOrDefault(kv => kv.Key.Equals("email", StringComparison.InvariantCultureIgnoreCase));
 			if (!emailProperty.Equals(default(KeyValuePair<string, string>)))
 			{
-				if (string.IsNullOrEmpty(emailProperty.Value.ToString()))
+				if (string.IsNullOrEmpty(emailProperty.Value))
 				{
 					knownProperties.Remove(emailProperty.Key);
 				}
 				else
 				{
 					//If email of profile is invalid,we should raise an argument exception
-					if (!StringHelper.IsValidEmail(emailProperty.Value.ToString()))
+					if (!StringHelper.IsValidEmail(emailProperty.Value))
 					{
 						throw new ArgumentException("Could not submit form, email of profile is invalid.", "email");
 					}
