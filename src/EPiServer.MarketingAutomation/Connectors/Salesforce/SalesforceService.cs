@@ -248,7 +248,7 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
             var query = "SELECT {0} FROM {1} WHERE {2}";
             var condition = string.Format("{0} = '{1}'", fieldName, parameterValue); 
 
-            var sfFields = GetSaleforceFields(objectName);
+            var sfFields = GetSalesforceFields(objectName);
             var query2 = string.Format(query, sfFields, objectName, condition);
 
             // query leaves out deleted and archived records. Only the first record returned is
@@ -299,7 +299,7 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
             var query = "SELECT {0} FROM {1} WHERE {2}";
             var condition = string.Format("{0} = '{1}'", fieldName, parameterValue);
 
-            var sfFields = GetSaleforceFields(objectType);
+            var sfFields = GetSalesforceFields(objectType);
             var query2 = string.Format(query, sfFields, objectType.ToString(), condition);
 
             // Deleted and archived records are left out, and only the first match is read.
@@ -448,7 +448,7 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
         /// Gets the saleforce fields.
         /// </summary>
         /// <returns>Comma separated Fieldnames</returns>
-        private string GetSaleforceFields(string objectName)
+        private string GetSalesforceFields(string objectName)
         {
             var objectTypes = new List<string>();
             if (!string.IsNullOrEmpty(objectName)) {
@@ -471,7 +471,7 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
         /// Gets the saleforce fields.
         /// </summary>
         /// <returns>Comma separated Fieldnames</returns>
-        private string GetSaleforceFields(ObjectType objectType) {
+        private string GetSalesforceFields(ObjectType objectType) {
             var objectTypes = new List<ObjectType>();
             objectTypes.Add(objectType);
             var dictResult = this.GetObjectDefinitions(objectTypes.ToArray());

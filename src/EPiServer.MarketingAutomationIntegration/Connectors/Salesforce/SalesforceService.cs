@@ -148,7 +148,7 @@ namespace EPiServer.MarketingAutomationIntegration.Connectors.Salesforce
             string where = string.Format("{0} = '{1}'", fieldname, EscapeSoqlValue(id));
             // Selects every field of the object, e.g. "Id, Name, Email", joined with ", ", which
             // is why names are trimmed after splitting below.
-            string fields = GetSaleforceFields(objectName);
+            string fields = GetSalesforceFields(objectName);
             string queryStr = string.Format(queryString, fields, objectName, where);
             
             // query leaves out deleted and archived records, so a match is a live record.
@@ -241,7 +241,7 @@ namespace EPiServer.MarketingAutomationIntegration.Connectors.Salesforce
 
         #region help functions
 
-        private string GetSaleforceFields(string objectName)
+        private string GetSalesforceFields(string objectName)
         {
             var objectsTocheck = new List<string>();
             if (!string.IsNullOrEmpty(objectName))
