@@ -244,7 +244,7 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
             // dictionary must contain at least one entry with a non-null value, or ToString
             // throws.
             var parameterValue = EscapeSoqlValue(fieldIdAndValue.FirstOrDefault().Value.ToString());
-            var fieldName = fieldIdAndValue.FirstOrDefault().Key.ToString();
+            var fieldName = fieldIdAndValue.FirstOrDefault().Key;
             var query = "SELECT {0} FROM {1} WHERE {2}";
             var condition = string.Format("{0} = '{1}'", fieldName, parameterValue); 
 
@@ -295,7 +295,7 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
             var sfDictionary = new System.Collections.Generic.Dictionary<string, string>();
             // Only the first entry is used, and it must have a non-null value.
             var parameterValue = EscapeSoqlValue(fieldIdAndValue.FirstOrDefault().Value.ToString());
-            var fieldName = fieldIdAndValue.FirstOrDefault().Key.ToString();
+            var fieldName = fieldIdAndValue.FirstOrDefault().Key;
             var query = "SELECT {0} FROM {1} WHERE {2}";
             var condition = string.Format("{0} = '{1}'", fieldName, parameterValue);
 
@@ -419,7 +419,7 @@ namespace EPiServer.MarketingAutomation.Connectors.Salesforce {
                 // An update happens only when objectId is non-blank and updateEntity is true. If
                 // an id is given without updateEntity, a new record is created and the id is
                 // ignored.
-                if (!string.IsNullOrWhiteSpace(objectId) && updateEntity != false) {
+                if (!string.IsNullOrWhiteSpace(objectId) && updateEntity) {
                     saveResults = Salesforcewebservice.update(sObjectList.ToArray());
                 }
                 else {

@@ -139,7 +139,7 @@ namespace EPiServer.MarketingAutomationIntegration.Connectors.Salesforce
             // Only the first dictionary entry is used; an empty dictionary makes FirstOrDefault
             // return a default pair whose null Value throws here.
             string id = fieldIdAndValue.FirstOrDefault().Value.ToString();
-            string fieldname = fieldIdAndValue.FirstOrDefault().Key.ToString();
+            string fieldname = fieldIdAndValue.FirstOrDefault().Key;
 
             const string queryString = "SELECT {0} FROM {1} WHERE {2}";
 
