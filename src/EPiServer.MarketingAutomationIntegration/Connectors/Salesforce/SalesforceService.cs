@@ -12,7 +12,7 @@ namespace EPiServer.MarketingAutomationIntegration.Connectors.Salesforce
     public class SalesforceService : ISalesforceService
     {
         private ILog _log;
-        private readonly ISalesforcePoxy Salesforcewebservice;
+        private readonly ISalesforceProxy Salesforcewebservice;
 
         public string UserName { get; private set; }
         public string Password { get; private set; }
@@ -39,7 +39,7 @@ namespace EPiServer.MarketingAutomationIntegration.Connectors.Salesforce
             Login(username, password, token);
         }
 
-        internal SalesforceService(string username, string password, string token, ISalesforcePoxy _salesforceproxy, ILog _logmock)
+        internal SalesforceService(string username, string password, string token, ISalesforceProxy _salesforceproxy, ILog _logmock)
         {
             Salesforcewebservice = _salesforceproxy;
             _log = _logmock;
