@@ -37,13 +37,10 @@ namespace Episerver.Marketing.Connector.Salesforce.Services.REST
         /// <param name="instanceUrl">Webservice instance URL.</param>
         public virtual string GetLatestAPIVersion(string instanceUrl)
         {
-            string getResourceDescriptionUrl;
-
             string resourceUrl = instanceUrl + "/services/data/";
-            getResourceDescriptionUrl = resourceUrl;
 
             // No headers are passed, so this call sends no access token.
-            var response = _webClientHelper.GetResponse(getResourceDescriptionUrl, null, null, null, null);
+            var response = _webClientHelper.GetResponse(resourceUrl, null, null, null, null);
 
             var allVersions = _serializer.Deserialize<List<VersionInfo>>(response);
 
