@@ -15,7 +15,7 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
     /// </summary>
     public class SettingsControl : MarketingConnectorSettingsControl
     {
-        private ConnectorCredentials currentCrendentials;
+        private ConnectorCredentials currentCredentials;
 
         protected System.Web.UI.HtmlControls.HtmlGenericControl controlDescription;
         protected Label lblConnectorName;
@@ -77,7 +77,7 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
                 MarketingConnectorManager connectorManager = new MarketingConnectorManager();
                 // A fresh credentials object is built from the form on every save, so stored
                 // fields that are absent from the form are not carried over.
-                currentCrendentials = new ConnectorCredentials()
+                currentCredentials = new ConnectorCredentials()
                 {
                     ConnectorId = Connector.Id,
                     ConnectorInstanceId = Connector.InstanceId,
@@ -85,31 +85,31 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
                     CredentialFields = new System.Collections.Generic.Dictionary<string, object>()
                 };
 
-                currentCrendentials.CredentialFields.Clear();
-                currentCrendentials.CredentialFields.Add("Username", uxEmail.Text);
-                currentCrendentials.CredentialFields.Add("Password", uxPassword.Text);
-                currentCrendentials.CredentialFields.Add("Token", uxUserKey.Text);
-                currentCrendentials.CredentialFields.Add("ConsumerKey", uxConsumerKey.Text);
-                currentCrendentials.CredentialFields.Add("ConsumerSecret", uxConsumerSecret.Text);
+                currentCredentials.CredentialFields.Clear();
+                currentCredentials.CredentialFields.Add("Username", uxEmail.Text);
+                currentCredentials.CredentialFields.Add("Password", uxPassword.Text);
+                currentCredentials.CredentialFields.Add("Token", uxUserKey.Text);
+                currentCredentials.CredentialFields.Add("ConsumerKey", uxConsumerKey.Text);
+                currentCredentials.CredentialFields.Add("ConsumerSecret", uxConsumerSecret.Text);
                 // Stored as the string "True" or "False", which Convert.ToBoolean reads back in
                 // SetData.
-                currentCrendentials.CredentialFields.Add("EnableAsyncMode", uxAsyncMode.Checked.ToString());
+                currentCredentials.CredentialFields.Add("EnableAsyncMode", uxAsyncMode.Checked.ToString());
                 // Stores the account type dropdown value as given, and SetData selects it again by
                 // that value.
-                currentCrendentials.CredentialFields.Add("IsSandbox", uxAccountType.SelectedValue);
+                currentCredentials.CredentialFields.Add("IsSandbox", uxAccountType.SelectedValue);
                 // "false" means create a new entity and "true" means update an existing one,
                 // matching the items added in SetData.
-                currentCrendentials.CredentialFields.Add("UpdateEntity", uxUpdateEntity.SelectedValue);           
+                currentCredentials.CredentialFields.Add("UpdateEntity", uxUpdateEntity.SelectedValue);           
                 try
                 {
                     // Credentials are saved only after the test returns true. Exceptions from the
                     // test or the save go to the catch block below.
-                    if ((Connector as SalesforceConnector).TestCredentials(currentCrendentials))
+                    if ((Connector as SalesforceConnector).TestCredentials(currentCredentials))
                     {
-                        connectorManager.SaveConnectorCredentials(currentCrendentials);
-                        // Reloads from storage so currentCrendentials holds the saved copy rather
+                        connectorManager.SaveConnectorCredentials(currentCredentials);
+                        // Reloads from storage so currentCredentials holds the saved copy rather
                         // than the form copy.
-                        currentCrendentials = connectorManager.GetConnectorCredentials(currentCrendentials.ConnectorId.ToString(), currentCrendentials.ConnectorInstanceId.ToString());
+                        currentCredentials = connectorManager.GetConnectorCredentials(currentCredentials.ConnectorId.ToString(), currentCredentials.ConnectorInstanceId.ToString());
                         pErrorMessage.Visible = false;
                         pErrorMessage.Style["display"] = "";
                         pStatusMessage.Visible = true;
@@ -170,7 +170,7 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
             // loaded, and the description falls through to "New Connector".
             if (connector.InstanceId != Guid.Empty)
             {
-                currentCrendentials = mktConnectorManager.GetConnectorCredentials(connector.Id.ToString(), connector.InstanceId.ToString());
+                currentCredentials = mktConnectorManager.GetConnectorCredentials(connector.Id.ToString(), connector.InstanceId.ToString());
             }
 
             var itm1New = new ListItem { Text = LocalizationService.Current.GetString("/EPiServer/salesforce/admin/liCreateNewEntity"), Value = "false" };
@@ -184,7 +184,7 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
                 uxUpdateEntity.Items.AddRange(new[] { itm1New, itm2Update });
             }
 
-            if (currentCrendentials != null)
+            if (currentCredentials != null)
             {
                 // On postback, user input is kept. A field is refilled from the stored value only
                 // when it is empty or already equals that value.
@@ -194,37 +194,37 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
                     {
                         uxConnectorName.Text = connector.Name;
                     }
-                    if (String.IsNullOrEmpty(uxEmail.Text) || uxEmail.Text == currentCrendentials.CredentialFields["Username"].ToString())
+                    if (String.IsNullOrEmpty(uxEmail.Text) || uxEmail.Text == currentCredentials.CredentialFields["Username"].ToString())
                     {
-                        uxEmail.Text = currentCrendentials.CredentialFields["Username"].ToString();
+                        uxEmail.Text = currentCredentials.CredentialFields["Username"].ToString();
                     }
-                    if (String.IsNullOrEmpty(uxPassword.Text) || uxPassword.Text == currentCrendentials.CredentialFields["Password"].ToString())
+                    if (String.IsNullOrEmpty(uxPassword.Text) || uxPassword.Text == currentCredentials.CredentialFields["Password"].ToString())
                     {
-                        uxPassword.Text = currentCrendentials.CredentialFields["Password"].ToString();
+                        uxPassword.Text = currentCredentials.CredentialFields["Password"].ToString();
                     }
-                    if (String.IsNullOrEmpty(uxUserKey.Text) || uxUserKey.Text == currentCrendentials.CredentialFields["Token"].ToString())
+                    if (String.IsNullOrEmpty(uxUserKey.Text) || uxUserKey.Text == currentCredentials.CredentialFields["Token"].ToString())
                     {
-                        uxUserKey.Text = currentCrendentials.CredentialFields["Token"].ToString();
+                        uxUserKey.Text = currentCredentials.CredentialFields["Token"].ToString();
                     }
-                    if (currentCrendentials.CredentialFields.ContainsKey("ConsumerKey") && (String.IsNullOrEmpty(uxConsumerKey.Text) || uxConsumerKey.Text == currentCrendentials.CredentialFields["ConsumerKey"].ToString()))
+                    if (currentCredentials.CredentialFields.ContainsKey("ConsumerKey") && (String.IsNullOrEmpty(uxConsumerKey.Text) || uxConsumerKey.Text == currentCredentials.CredentialFields["ConsumerKey"].ToString()))
                     {
-                        uxConsumerKey.Text = currentCrendentials.CredentialFields["ConsumerKey"].ToString();
+                        uxConsumerKey.Text = currentCredentials.CredentialFields["ConsumerKey"].ToString();
                     }
-                    if (currentCrendentials.CredentialFields.ContainsKey("ConsumerSecret") && (String.IsNullOrEmpty(uxConsumerSecret.Text) || uxConsumerSecret.Text == currentCrendentials.CredentialFields["ConsumerSecret"].ToString()))
+                    if (currentCredentials.CredentialFields.ContainsKey("ConsumerSecret") && (String.IsNullOrEmpty(uxConsumerSecret.Text) || uxConsumerSecret.Text == currentCredentials.CredentialFields["ConsumerSecret"].ToString()))
                     {
-                        uxConsumerSecret.Text = currentCrendentials.CredentialFields["ConsumerSecret"].ToString();
+                        uxConsumerSecret.Text = currentCredentials.CredentialFields["ConsumerSecret"].ToString();
                     }
-                    if (currentCrendentials.CredentialFields.ContainsKey("EnableAsyncMode") && uxAsyncMode.Checked == Convert.ToBoolean(currentCrendentials.CredentialFields["EnableAsyncMode"]))
+                    if (currentCredentials.CredentialFields.ContainsKey("EnableAsyncMode") && uxAsyncMode.Checked == Convert.ToBoolean(currentCredentials.CredentialFields["EnableAsyncMode"]))
                     {
-                        uxAsyncMode.Checked = Convert.ToBoolean(currentCrendentials.CredentialFields["EnableAsyncMode"]);
+                        uxAsyncMode.Checked = Convert.ToBoolean(currentCredentials.CredentialFields["EnableAsyncMode"]);
                     }
-                    if (uxAccountType.SelectedValue == currentCrendentials.CredentialFields["IsSandbox"].ToString())
+                    if (uxAccountType.SelectedValue == currentCredentials.CredentialFields["IsSandbox"].ToString())
                     {
-                        uxAccountType.SelectedValue = currentCrendentials.CredentialFields["IsSandbox"].ToString();
+                        uxAccountType.SelectedValue = currentCredentials.CredentialFields["IsSandbox"].ToString();
                     }
-                    if (uxUpdateEntity.SelectedValue == currentCrendentials.CredentialFields["UpdateEntity"].ToString())
+                    if (uxUpdateEntity.SelectedValue == currentCredentials.CredentialFields["UpdateEntity"].ToString())
                     {
-                        uxUpdateEntity.SelectedValue = currentCrendentials.CredentialFields["UpdateEntity"].ToString();
+                        uxUpdateEntity.SelectedValue = currentCredentials.CredentialFields["UpdateEntity"].ToString();
                     }
                     if (!String.IsNullOrEmpty(uxConnectorName.Text))
                     {
@@ -237,20 +237,20 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
                 }
                 else
                 {
-                    uxConnectorName.Text = currentCrendentials.ConnectorName;
-                    uxEmail.Text = currentCrendentials.CredentialFields["Username"].ToString();
-                    uxPassword.Text = currentCrendentials.CredentialFields["Password"].ToString();
-                    uxUserKey.Text = currentCrendentials.CredentialFields["Token"].ToString();
+                    uxConnectorName.Text = currentCredentials.ConnectorName;
+                    uxEmail.Text = currentCredentials.CredentialFields["Username"].ToString();
+                    uxPassword.Text = currentCredentials.CredentialFields["Password"].ToString();
+                    uxUserKey.Text = currentCredentials.CredentialFields["Token"].ToString();
                     // These three keys are read with ContainsKey, here and on postback, so stored
                     // credentials without them give an empty box or an unchecked box. The other
                     // keys are indexed directly and throw KeyNotFoundException when absent.
-                    uxConsumerKey.Text = currentCrendentials.CredentialFields.ContainsKey("ConsumerKey") ? currentCrendentials.CredentialFields["ConsumerKey"].ToString() : string.Empty;
-                    uxConsumerSecret.Text = currentCrendentials.CredentialFields.ContainsKey("ConsumerSecret") ? currentCrendentials.CredentialFields["ConsumerSecret"].ToString() : string.Empty;
-                    uxAsyncMode.Checked = currentCrendentials.CredentialFields.ContainsKey("EnableAsyncMode") ? Convert.ToBoolean(currentCrendentials.CredentialFields["EnableAsyncMode"]) : false;
+                    uxConsumerKey.Text = currentCredentials.CredentialFields.ContainsKey("ConsumerKey") ? currentCredentials.CredentialFields["ConsumerKey"].ToString() : string.Empty;
+                    uxConsumerSecret.Text = currentCredentials.CredentialFields.ContainsKey("ConsumerSecret") ? currentCredentials.CredentialFields["ConsumerSecret"].ToString() : string.Empty;
+                    uxAsyncMode.Checked = currentCredentials.CredentialFields.ContainsKey("EnableAsyncMode") ? Convert.ToBoolean(currentCredentials.CredentialFields["EnableAsyncMode"]) : false;
                     // The stored value must match a dropdown item value, so a flag stored as a bool
                     // (True) is lowered to the item's "true".
-                    uxAccountType.SelectedValue = currentCrendentials.CredentialFields["IsSandbox"].ToString().ToLower();
-                    uxUpdateEntity.SelectedValue = currentCrendentials.CredentialFields["UpdateEntity"].ToString().ToLower();
+                    uxAccountType.SelectedValue = currentCredentials.CredentialFields["IsSandbox"].ToString().ToLower();
+                    uxUpdateEntity.SelectedValue = currentCredentials.CredentialFields["UpdateEntity"].ToString().ToLower();
                     controlDescription.InnerText = LocalizationService.Current.GetString("/EPiServer/salesforce/admin/controldescription") + " " + connector.Name;
                 }
             }
