@@ -40,9 +40,7 @@ namespace EPiServer.MarketingAutomationIntegration.Salesforce.Framework
 		{
 			var allAccounts = DynamicDataStoreFactory.Instance.GetStore(typeof(SalesforceSettings)).LoadAll<SalesforceSettings>();
 
-			var settings = allAccounts.FirstOrDefault(x => x.Token != null);
-
-			return settings;
+			return allAccounts.FirstOrDefault(x => x.Token != null);
 		}
 
 		public void DeleteProviderSettings(Identity Id)

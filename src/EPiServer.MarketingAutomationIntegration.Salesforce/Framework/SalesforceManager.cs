@@ -321,8 +321,7 @@ namespace EPiServer.MarketingAutomationIntegration.Salesforce.Framework
 			}
 			catch (Exception ex)
 			{
-				string errormessage = ex.Message;
-				Log.Error(errormessage);
+				Log.Error(ex.Message);
 				throw;
 			}
 			finally
@@ -341,8 +340,7 @@ namespace EPiServer.MarketingAutomationIntegration.Salesforce.Framework
 		{
 			get
 			{
-				var localizationService = LocalizationService.Current;
-				return localizationService.GetString("/EPiServer/salesforce/providername");
+				return LocalizationService.Current.GetString("/EPiServer/salesforce/providername");
 			}
 		}
 

@@ -67,8 +67,7 @@ namespace EPiServer.MarketingAutomationIntegration.Salesforce.Services
 					if (field.Key.ToLower() == "id") { long.TryParse(field.Value, out longId); }
 				}
 
-				Profile curProfile = new Profile { Id = longId, Email = email, Columns = lstColumns };
-				return curProfile;
+				return new Profile { Id = longId, Email = email, Columns = lstColumns };
 			}
 
 			return null;

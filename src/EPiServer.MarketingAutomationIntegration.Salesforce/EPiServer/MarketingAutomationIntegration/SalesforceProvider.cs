@@ -129,8 +129,7 @@ namespace EPiServer.MarketingAutomationIntegration
 		{
 			get
 			{
-				var localizationService = LocalizationService.Current;
-				return localizationService.GetString("/EPiServer/salesforce/providername");
+				return LocalizationService.Current.GetString("/EPiServer/salesforce/providername");
 			}
 		}
 

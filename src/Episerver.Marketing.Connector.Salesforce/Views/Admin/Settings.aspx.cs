@@ -131,8 +131,7 @@ namespace Episerver.Marketing.Connector.Salesforce.Views.Admin
                 {
                     // The localized prefix is joined to the exception message, so the admin sees
                     // the underlying cause.
-                    string ErrorAuthentication = LocalizationService.Current.GetString("/episerver/salesforce/admin/errorauthentication");
-                    pErrorMessage.InnerText = ErrorAuthentication + ex.Message ;
+                    pErrorMessage.InnerText = LocalizationService.Current.GetString("/episerver/salesforce/admin/errorauthentication") + ex.Message;
                     pErrorMessage.Visible = true;
                     pErrorMessage.Style["display"] = "block";
                     pStatusMessage.Visible = false;
